@@ -31,7 +31,7 @@ namespace AlmeRia
                     string baseName = Path.GetFileNameWithoutExtension(doc.Name);
                     int count = 0;
 
-                    if (dlg.Mode == SplitByPageDialog.SplitMode.ByPagesPerFile)
+                    if (dlg.Mode == SplitByPageDialog.SplitMode.FixedPages)
                     {
                         int perFile = dlg.PagesPerFile;
                         // Ceiling division: 10 pages at 3 per file gives (10 + 2) / 3 = 4 parts,

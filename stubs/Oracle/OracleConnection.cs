@@ -14,17 +14,16 @@ namespace Oracle.ManagedDataAccess.Client
 
     public sealed class OracleConnection : DbConnection
     {
-        private ConnectionState _state = ConnectionState.Closed;
         public OracleConnection(string connectionString) { ConnectionString = connectionString; }
         public override string ConnectionString { get; set; }
         public override string Database => "";
         public override string DataSource => "";
         public override string ServerVersion => "";
-        public override ConnectionState State => _state;
+        public override ConnectionState State => ConnectionState.Closed;
         public override void ChangeDatabase(string databaseName) => throw new NotSupportedException();
         public override void Open() => throw new OracleException(12541, "ORA-12541: TNS:no listener");
-        public override void Close() => _state = ConnectionState.Closed;
-        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => throw new InvalidOperationException("Connection is not open");
-        protected override DbCommand CreateDbCommand() => throw new InvalidOperationException("Connection is not open");
+        public override void Close() { }
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => throw new NotSupportedException();
+        protected override DbCommand CreateDbCommand() => throw new NotSupportedException();
     }
 }

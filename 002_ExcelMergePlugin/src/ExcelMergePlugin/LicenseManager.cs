@@ -5,6 +5,7 @@ using System.Text;
 using System.Management;
 using System.Windows.Forms;
 using System.Collections.Generic;
+using VipType = AlmeRia.VipType;
 
 namespace ExcelMergePlugin
 {

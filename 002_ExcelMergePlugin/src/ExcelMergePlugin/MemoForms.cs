@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
+using MemoItem = AlmeRia.MemoItem;
 
 namespace ExcelMergePlugin
 {

@@ -550,6 +550,19 @@ namespace ExcelMergePlugin
 
         // ── 公开方法 ──
 
+        /// <summary>开启阅读模式：绑定选区事件并立即高亮当前选区</summary>
+        public static void Start(Excel.Application excelApp, Color color)
+        {
+            _excelApp = excelApp;
+            _highlightColor = color;
+            _debounceTimer = new System.Windows.Forms.Timer { Interval = DebounceDelayMs };
+            _debounceTimer.Tick += DebounceTimer_Tick;
+            _handler = OnSheetSelectionChange;
+            _excelApp.SheetSelectionChange += _handler;
+            _isActive = true;
+            HighlightCurrentSelection();
+        }
+
         public static void StopReading()
         {
             if (!_isActive)

@@ -7,7 +7,6 @@ using JXCSystem.ERPSystem.合同管理系统.Models;
 using JXCSystem.ERPSystem.合同管理系统.Services;
 using JXCSystem.ERPSystem.Controls;
 using JXCSystem.ERPSystem.Utils;
-using JXCSystem.ERPSystem.Forms;
 
 namespace JXCSystem.ERPSystem.合同管理系统.Forms
 {

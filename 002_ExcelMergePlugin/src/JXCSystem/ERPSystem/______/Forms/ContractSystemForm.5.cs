@@ -6,8 +6,6 @@ using Dapper;
 using JXCSystem.ERPSystem.Controls;
 using JXCSystem.ERPSystem.合同管理系统.Services;
 using JXCSystem.ERPSystem.Models;
-using JXCSystem.ERPSystem.订单模块.Dialogs;
-using JXCSystem.ERPSystem.订单模块.Models;
 using JXCSystem.ERPSystem.Utils;
 
 namespace JXCSystem.ERPSystem.合同管理系统.Forms

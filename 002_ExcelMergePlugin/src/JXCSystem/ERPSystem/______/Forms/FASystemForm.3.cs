@@ -6,9 +6,7 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using Dapper;
-using JXCSystem.ERPSystem.财务软件系统.Models;
 using JXCSystem.ERPSystem.财务软件系统.Services;
-using JXCSystem.ERPSystem.财务软件系统.Utils;
 using JXCSystem.ERPSystem.Controls;
 using JXCSystem.ERPSystem.Utils;
 

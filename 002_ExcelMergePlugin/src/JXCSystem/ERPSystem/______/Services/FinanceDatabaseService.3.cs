@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using Dapper;
-using JXCSystem.ERPSystem.财务软件系统.Models;
 using JXCSystem.ERPSystem.Utils;
 
 namespace JXCSystem.ERPSystem.财务软件系统.Services

@@ -1,0 +1,4 @@
+namespace ExcelMergePlugin
+{
+    public enum ConditionDataType { Text, Numeric, Date, Boolean, Percentage }
+}

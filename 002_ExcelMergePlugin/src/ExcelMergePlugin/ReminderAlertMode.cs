@@ -1,0 +1,4 @@
+namespace ExcelMergePlugin
+{
+    public enum ReminderAlertMode { Popup, Color }
+}

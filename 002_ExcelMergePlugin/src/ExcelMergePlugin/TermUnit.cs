@@ -1,0 +1,4 @@
+namespace ExcelMergePlugin
+{
+    public enum TermUnit { Year, Month }
+}
